@@ -163,10 +163,9 @@ namespace ValsaZo.AlviDor
                 localProc.Start();
 
                 if (WaitUntilExit) {
-                    // Stdout is read to the end before stderr; both streams are redirected, so a
-                    // tool that fills stderr first can block here.
+                    var localStdError = localProc.StandardError.ReadToEndAsync();
                     StdOut = localProc.StandardOutput.ReadToEnd();
-                    StdError = localProc.StandardError.ReadToEnd();
+                    StdError = localStdError.Result;
                     localProc.WaitForExit();       // Wait until the program exits
                     retval = localProc.ExitCode;
                 }
