@@ -55,14 +55,14 @@ namespace ValsaZo.AlviDor
         {
             object service = null;
             if (guidService == typeof(SDTE).GUID)
-                service = Answering<DTE2>("get_SelectedItems", none => Answering<SelectedItems>("Item", index =>
-                    Answering<SelectedItem>("get_ProjectItem", none2 => Answering<ProjectItem>("get_FileNames", one =>
+                service = Answering<DTE2>("get_SelectedItems", dteArgs => Answering<SelectedItems>("Item", index =>
+                    Answering<SelectedItem>("get_ProjectItem", itemArgs => Answering<ProjectItem>("get_FileNames", fileArgs =>
                         Selection[Convert.ToInt32(index[0]) - 1]))));
             else if (guidService == typeof(SVsShellMonitorSelection).GUID)
                 service = Answering<IVsMonitorSelection>("GetCurrentSelection", selection => {
                     // The hierarchy comes back as a COM pointer, as Visual Studio hands it over.
                     selection[0] = Marshal.GetIUnknownForObject(Answering<IVsHierarchy>("GetProperty", property => {
-                        property[2] = Answering<Project>("get_FullName", none => Selection[0]);
+                        property[2] = Answering<Project>("get_FullName", projectArgs => Selection[0]);
                         return 0;
                     }));
                     selection[1] = 0xFFFFFFFEu;     // VSITEMID_ROOT: the project node itself
