@@ -136,15 +136,25 @@ namespace ValsaZo.AlviDor
             // Hierarchy and container pointers come back as COM references; the selected item id
             // is used to ask the hierarchy for its automation object.
             monitorSelection.GetCurrentSelection(out hierarchyPtr, out localItemid, out multiItemSelect, out selectionContainerPtr);
+            if (selectionContainerPtr != IntPtr.Zero) {
+                Marshal.Release(selectionContainerPtr);
+            }
 
-            IVsHierarchy selectedHierarchy = Marshal.GetTypedObjectForIUnknown(hierarchyPtr, typeof(IVsHierarchy)) as IVsHierarchy;
+            IVsHierarchy selectedHierarchy = null;
+            if (hierarchyPtr != IntPtr.Zero) {
+                selectedHierarchy = Marshal.GetTypedObjectForIUnknown(hierarchyPtr, typeof(IVsHierarchy)) as IVsHierarchy;
+                Marshal.Release(hierarchyPtr);
+            }
             // With no single hierarchy selected the selected object stays null, and so does prj
-            // below.
+            // below: then there is no project folder to search.
             if (selectedHierarchy != null) {
                 ErrorHandler.ThrowOnFailure(selectedHierarchy.GetProperty(localItemid, (int)__VSHPROPID.VSHPROPID_ExtObject, out selectedObject));
             }
 
             var prj = selectedObject as Project;
+            if (prj == null) {
+                return;
+            }
             // The project folder is taken from the project file's full path, e.g.
             // "C:\src\App\App.csproj" gives "C:\src\App".
             string localParams = "-SearchDir=\"" + FileTools.GetFilePath(prj.FullName) + "\"";

@@ -60,8 +60,9 @@ namespace ValsaZo.AlviDor
                         Selection[Convert.ToInt32(index[0]) - 1]))));
             else if (guidService == typeof(SVsShellMonitorSelection).GUID)
                 service = Answering<IVsMonitorSelection>("GetCurrentSelection", selection => {
-                    // The hierarchy comes back as a COM pointer, as Visual Studio hands it over.
-                    selection[0] = Marshal.GetIUnknownForObject(Answering<IVsHierarchy>("GetProperty", property => {
+                    // The hierarchy comes back as a COM pointer, as Visual Studio hands it over; none
+                    // when nothing is selected.
+                    selection[0] = Selection.Length == 0 ? IntPtr.Zero : Marshal.GetIUnknownForObject(Answering<IVsHierarchy>("GetProperty", property => {
                         property[2] = Answering<Project>("get_FullName", projectArgs => Selection[0]);
                         return 0;
                     }));

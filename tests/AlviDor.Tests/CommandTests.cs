@@ -61,6 +61,12 @@ namespace ValsaZo.AlviDor.Tests
             Assert.Equal(Entry("-SearchFile=" + xaml, xaml), Run(PkgCmdIDList.XamlEditorGrepCommand, xaml));
         }
 
+        [Fact]
+        public void TheProjectCommandWithNoProjectSelectedDoesNothing()
+        {
+            Assert.Equal(0, new Host().Run(PkgCmdIDList.SolutionProjGrepCommand));
+        }
+
         /// <summary>
         /// Runs the Tools command with the answer given to the message box it shows, and gives
         /// the box's text.
