@@ -152,22 +152,23 @@ namespace ValsaZo.AlviDor
             StdOut = null;
             StdError = null;
             try {
-                Process localProc = new Process();
-                localProc.StartInfo.FileName = FileName;
-                localProc.StartInfo.Arguments = CommandLine;
-                localProc.StartInfo.CreateNoWindow = true;
-                localProc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                localProc.StartInfo.UseShellExecute = false;
-                localProc.StartInfo.RedirectStandardError = true;
-                localProc.StartInfo.RedirectStandardOutput = true;
-                localProc.Start();
+                using (Process localProc = new Process()) {
+                    localProc.StartInfo.FileName = FileName;
+                    localProc.StartInfo.Arguments = CommandLine;
+                    localProc.StartInfo.CreateNoWindow = true;
+                    localProc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    localProc.StartInfo.UseShellExecute = false;
+                    localProc.StartInfo.RedirectStandardError = true;
+                    localProc.StartInfo.RedirectStandardOutput = true;
+                    localProc.Start();
 
-                if (WaitUntilExit) {
-                    var localStdError = localProc.StandardError.ReadToEndAsync();
-                    StdOut = localProc.StandardOutput.ReadToEnd();
-                    StdError = localStdError.Result;
-                    localProc.WaitForExit();       // Wait until the program exits
-                    retval = localProc.ExitCode;
+                    if (WaitUntilExit) {
+                        var localStdError = localProc.StandardError.ReadToEndAsync();
+                        StdOut = localProc.StandardOutput.ReadToEnd();
+                        StdError = localStdError.Result;
+                        localProc.WaitForExit();       // Wait until the program exits
+                        retval = localProc.ExitCode;
+                    }
                 }
             } catch (Exception ex) {
                 throw new Exception("Failed to run the program \"" + FileName + " " + CommandLine + "\"", ex);
