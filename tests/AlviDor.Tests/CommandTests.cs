@@ -11,7 +11,8 @@ namespace ValsaZo.AlviDor.Tests
     /// <summary>
     /// The commands run through the host and the real package, as Visual Studio runs a clicked menu
     /// item; the stand-in for TORTALIX Grep tells in its log what it was started on. The project
-    /// command is not run here: under Mono it ends the process (see the README).
+    /// command runs here only with nothing selected: on a project, Mono ends the process (see the
+    /// README).
     /// </summary>
     public class CommandTests
     {
