@@ -179,7 +179,7 @@ namespace ValsaZo.AlviDor
         /// </summary>
         private void RunGrep(string CmdLine = "")
         {
-            var localPath = TORTALIXGrepInstalled();
+            var localPath = TORTALIXGrepPath();
             if (localPath == null) {
                 // A missing registry value is taken to mean the tool is not installed.
                 if (MessageBox.Show("TORTALIX Grep does not appear to be installed.  Do you want do download it now?", "Error", MessageBoxButtons.YesNo) == DialogResult.Yes) {
@@ -190,12 +190,11 @@ namespace ValsaZo.AlviDor
             }
         }
 
-        private string TORTALIXGrepInstalled()
+        private string TORTALIXGrepPath()
         {
             // Returns null when the key or value is absent; otherwise the value is used as the
             // executable path.
-            var sname = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\TORTALIX Software\Installed", "TORTALIXGrep", null);
-            return sname;
+            return (string)Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\TORTALIX Software\Installed", "TORTALIXGrep", null);
         }
         #endregion
     }
