@@ -130,12 +130,12 @@ namespace ValsaZo.AlviDor
             IntPtr selectionContainerPtr = IntPtr.Zero;
             object selectedObject = null;
             IVsMultiItemSelect multiItemSelect;
-            uint localItemid;
+            uint itemid;
 
             IVsMonitorSelection monitorSelection = (IVsMonitorSelection)(GetGlobalService(typeof(SVsShellMonitorSelection)));
             // Hierarchy and container pointers come back as COM references; the selected item id
             // is used to ask the hierarchy for its automation object.
-            monitorSelection.GetCurrentSelection(out hierarchyPtr, out localItemid, out multiItemSelect, out selectionContainerPtr);
+            monitorSelection.GetCurrentSelection(out hierarchyPtr, out itemid, out multiItemSelect, out selectionContainerPtr);
             if (selectionContainerPtr != IntPtr.Zero) {
                 Marshal.Release(selectionContainerPtr);
             }
@@ -148,7 +148,7 @@ namespace ValsaZo.AlviDor
             // With no single hierarchy selected the selected object stays null, and so does prj
             // below: then there is no project folder to search.
             if (selectedHierarchy != null) {
-                ErrorHandler.ThrowOnFailure(selectedHierarchy.GetProperty(localItemid, (int)__VSHPROPID.VSHPROPID_ExtObject, out selectedObject));
+                ErrorHandler.ThrowOnFailure(selectedHierarchy.GetProperty(itemid, (int)__VSHPROPID.VSHPROPID_ExtObject, out selectedObject));
             }
 
             var prj = selectedObject as Project;
@@ -157,21 +157,21 @@ namespace ValsaZo.AlviDor
             }
             // The project folder is taken from the project file's full path, e.g.
             // "C:\src\App\App.csproj" gives "C:\src\App".
-            string localParams = "-SearchDir=\"" + FileTools.GetFilePath(prj.FullName) + "\"";
-            RunGrep(localParams);
+            string cmdLine = "-SearchDir=\"" + FileTools.GetFilePath(prj.FullName) + "\"";
+            RunGrep(cmdLine);
         }
 
         private void GrepFolderDir()
         {
             // get_FileNames is 1-based; for a folder item it gives the folder path.
-            var localParams = "-SearchDir=\"" + _applicationObject.SelectedItems.Item(1).ProjectItem.get_FileNames(1) + "\"";
-            RunGrep(localParams);
+            var cmdLine = "-SearchDir=\"" + _applicationObject.SelectedItems.Item(1).ProjectItem.get_FileNames(1) + "\"";
+            RunGrep(cmdLine);
         }
 
         private void GrepFiles()
         {
-            var localParams = "-SearchFile=\"" + _applicationObject.SelectedItems.Item(1).ProjectItem.get_FileNames(1) + "\"";
-            RunGrep(localParams);
+            var cmdLine = "-SearchFile=\"" + _applicationObject.SelectedItems.Item(1).ProjectItem.get_FileNames(1) + "\"";
+            RunGrep(cmdLine);
         }
 
         /// <summary>
@@ -179,14 +179,14 @@ namespace ValsaZo.AlviDor
         /// </summary>
         private void RunGrep(string CmdLine = "")
         {
-            var localPath = TORTALIXGrepPath();
-            if (localPath == null) {
+            var grepPath = TORTALIXGrepPath();
+            if (grepPath == null) {
                 // A missing registry value is taken to mean the tool is not installed.
                 if (MessageBox.Show("TORTALIX Grep does not appear to be installed.  Do you want do download it now?", "Error", MessageBoxButtons.YesNo) == DialogResult.Yes) {
                     FileTools.RunFile("http://www.tool-vendor.example/grep-search-download.htm");
                 }
             } else {
-                FileTools.RunProgram(localPath, CmdLine);
+                FileTools.RunProgram(grepPath, CmdLine);
             }
         }
 

@@ -61,12 +61,12 @@ namespace ValsaZo.AlviDor
 
         public static string MakeTempFile(string Extension)
         {
-            string localMakeTempFile = MakeTempFileName(Extension);
+            string fileName = MakeTempFileName(Extension);
             // CreateNew throws if the file already exists, so the name is claimed on disk before
             // it is returned.
-            using (var F = new FileStream(localMakeTempFile, FileMode.CreateNew, FileAccess.Write, FileShare.Read)) {
+            using (new FileStream(fileName, FileMode.CreateNew, FileAccess.Write, FileShare.Read)) {
             }
-            return localMakeTempFile;
+            return fileName;
         }
         #endregion
 
